@@ -988,24 +988,24 @@ namespace PeltaFen
 
             switch(referenceId)
             {
-                case ReferenceWhite.A2: WX = SpectralWeightsXyz.WX_A_2; WY = SpectralWeightsXyz.WY_A_2; WZ = SpectralWeightsXyz.WZ_A_2; break;
-                case ReferenceWhite.A10: WX = SpectralWeightsXyz.WX_A_10; WY = SpectralWeightsXyz.WY_A_10; WZ = SpectralWeightsXyz.WZ_A_10; break;
-                case ReferenceWhite.C2: WX = SpectralWeightsXyz.WX_C_2; WY = SpectralWeightsXyz.WY_C_2; WZ = SpectralWeightsXyz.WZ_C_2; break;
-                case ReferenceWhite.C10: WX = SpectralWeightsXyz.WX_C_10; WY = SpectralWeightsXyz.WY_C_10; WZ = SpectralWeightsXyz.WZ_C_10; break;
-                case ReferenceWhite.D50_2: WX = SpectralWeightsXyz.WX_D50_2; WY = SpectralWeightsXyz.WY_D50_2; WZ = SpectralWeightsXyz.WZ_D50_2; break;
-                case ReferenceWhite.D50_10: WX = SpectralWeightsXyz.WX_D50_10; WY = SpectralWeightsXyz.WY_D50_10; WZ = SpectralWeightsXyz.WZ_D50_10; break;
-                case ReferenceWhite.D55_2: WX = SpectralWeightsXyz.WX_D55_2; WY = SpectralWeightsXyz.WY_D55_2; WZ = SpectralWeightsXyz.WZ_D55_2; break;
-                case ReferenceWhite.D55_10: WX = SpectralWeightsXyz.WX_D55_10; WY = SpectralWeightsXyz.WY_D55_10; WZ = SpectralWeightsXyz.WZ_D55_10; break;
-                case ReferenceWhite.D65_2: WX = SpectralWeightsXyz.WX_D65_2; WY = SpectralWeightsXyz.WY_D65_2; WZ = SpectralWeightsXyz.WZ_D65_2; break;
-                case ReferenceWhite.D65_10: WX = SpectralWeightsXyz.WX_D65_10; WY = SpectralWeightsXyz.WY_D65_10; WZ = SpectralWeightsXyz.WZ_D65_10; break;
-                case ReferenceWhite.D75_2: WX = SpectralWeightsXyz.WX_D75_2; WY = SpectralWeightsXyz.WY_D75_2; WZ = SpectralWeightsXyz.WZ_D75_2; break;
-                case ReferenceWhite.D75_10: WX = SpectralWeightsXyz.WX_D75_10; WY = SpectralWeightsXyz.WY_D75_10; WZ = SpectralWeightsXyz.WZ_D75_10; break;
-                case ReferenceWhite.F2_2: WX = SpectralWeightsXyz.WX_F2_2; WY = SpectralWeightsXyz.WY_F2_2; WZ = SpectralWeightsXyz.WZ_F2_2; break;
-                case ReferenceWhite.F2_10: WX = SpectralWeightsXyz.WX_F2_10; WY = SpectralWeightsXyz.WY_F2_10; WZ = SpectralWeightsXyz.WZ_F2_10; break;
-                case ReferenceWhite.F7_2: WX = SpectralWeightsXyz.WX_F7_2; WY = SpectralWeightsXyz.WY_F7_2; WZ = SpectralWeightsXyz.WZ_F7_2; break;
-                case ReferenceWhite.F7_10: WX = SpectralWeightsXyz.WX_F7_10; WY = SpectralWeightsXyz.WY_F7_10; WZ = SpectralWeightsXyz.WZ_F7_10; break;
-                case ReferenceWhite.F11_2: WX = SpectralWeightsXyz.WX_F11_2; WY = SpectralWeightsXyz.WY_F11_2; WZ = SpectralWeightsXyz.WZ_F11_2; break;
-                case ReferenceWhite.F11_10: WX = SpectralWeightsXyz.WX_F11_10; WY = SpectralWeightsXyz.WY_F11_10; WZ = SpectralWeightsXyz.WZ_F11_10; break;
+                case ReferenceWhite.ID_A_2: WX = SpectralWeightsXyz.WX_A_2; WY = SpectralWeightsXyz.WY_A_2; WZ = SpectralWeightsXyz.WZ_A_2; break;
+                case ReferenceWhite.ID_A_10: WX = SpectralWeightsXyz.WX_A_10; WY = SpectralWeightsXyz.WY_A_10; WZ = SpectralWeightsXyz.WZ_A_10; break;
+                case ReferenceWhite.ID_C_2: WX = SpectralWeightsXyz.WX_C_2; WY = SpectralWeightsXyz.WY_C_2; WZ = SpectralWeightsXyz.WZ_C_2; break;
+                case ReferenceWhite.ID_C_10: WX = SpectralWeightsXyz.WX_C_10; WY = SpectralWeightsXyz.WY_C_10; WZ = SpectralWeightsXyz.WZ_C_10; break;
+                case ReferenceWhite.ID_D50_2: WX = SpectralWeightsXyz.WX_D50_2; WY = SpectralWeightsXyz.WY_D50_2; WZ = SpectralWeightsXyz.WZ_D50_2; break;
+                case ReferenceWhite.ID_D50_10: WX = SpectralWeightsXyz.WX_D50_10; WY = SpectralWeightsXyz.WY_D50_10; WZ = SpectralWeightsXyz.WZ_D50_10; break;
+                case ReferenceWhite.ID_D55_2: WX = SpectralWeightsXyz.WX_D55_2; WY = SpectralWeightsXyz.WY_D55_2; WZ = SpectralWeightsXyz.WZ_D55_2; break;
+                case ReferenceWhite.ID_D55_10: WX = SpectralWeightsXyz.WX_D55_10; WY = SpectralWeightsXyz.WY_D55_10; WZ = SpectralWeightsXyz.WZ_D55_10; break;
+                case ReferenceWhite.ID_D65_2: WX = SpectralWeightsXyz.WX_D65_2; WY = SpectralWeightsXyz.WY_D65_2; WZ = SpectralWeightsXyz.WZ_D65_2; break;
+                case ReferenceWhite.ID_D65_10: WX = SpectralWeightsXyz.WX_D65_10; WY = SpectralWeightsXyz.WY_D65_10; WZ = SpectralWeightsXyz.WZ_D65_10; break;
+                case ReferenceWhite.ID_D75_2: WX = SpectralWeightsXyz.WX_D75_2; WY = SpectralWeightsXyz.WY_D75_2; WZ = SpectralWeightsXyz.WZ_D75_2; break;
+                case ReferenceWhite.ID_D75_10: WX = SpectralWeightsXyz.WX_D75_10; WY = SpectralWeightsXyz.WY_D75_10; WZ = SpectralWeightsXyz.WZ_D75_10; break;
+                case ReferenceWhite.ID_F2_2: WX = SpectralWeightsXyz.WX_F2_2; WY = SpectralWeightsXyz.WY_F2_2; WZ = SpectralWeightsXyz.WZ_F2_2; break;
+                case ReferenceWhite.ID_F2_10: WX = SpectralWeightsXyz.WX_F2_10; WY = SpectralWeightsXyz.WY_F2_10; WZ = SpectralWeightsXyz.WZ_F2_10; break;
+                case ReferenceWhite.ID_F7_2: WX = SpectralWeightsXyz.WX_F7_2; WY = SpectralWeightsXyz.WY_F7_2; WZ = SpectralWeightsXyz.WZ_F7_2; break;
+                case ReferenceWhite.ID_F7_10: WX = SpectralWeightsXyz.WX_F7_10; WY = SpectralWeightsXyz.WY_F7_10; WZ = SpectralWeightsXyz.WZ_F7_10; break;
+                case ReferenceWhite.ID_F11_2: WX = SpectralWeightsXyz.WX_F11_2; WY = SpectralWeightsXyz.WY_F11_2; WZ = SpectralWeightsXyz.WZ_F11_2; break;
+                case ReferenceWhite.ID_F11_10: WX = SpectralWeightsXyz.WX_F11_10; WY = SpectralWeightsXyz.WY_F11_10; WZ = SpectralWeightsXyz.WZ_F11_10; break;
                 default: return new double[3];
             }
 
@@ -1041,7 +1041,7 @@ namespace PeltaFen
         {
             // Uses D65 with the 2° observer both for the spectral weights and as the white passed
             // to the sRGB conversion.
-            return XYZto_sRGB(Spectral10ToXyz(lambda, reflectance, ReferenceWhite.D65_2), ReferenceWhite.GetReferenceValue(ReferenceWhite.D65_2));
+            return XYZto_sRGB(Spectral10ToXyz(lambda, reflectance, ReferenceWhite.ID_D65_2), ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2));
         }
     }
 }
