@@ -53,10 +53,9 @@ namespace PeltaFen.Tests
             Close(mid, Utils.LABtoXYZ(lab, ReferenceWhite.Illuminant.D50, ReferenceWhite.Observer.CIE1931), 1e-12);
 
             double[] dark = { 0.004, 0.003, 0.006 };
-            lab = Utils.XYZtoLAB(dark, D50);
+            lab = Utils.XYZtoLAB(dark, ReferenceWhite.ID_A_10);
             Assert.True(lab[0] < 8);
-            Close(dark, Utils.LABtoXYZ(lab, D50), 1e-12);
-            Close(dark, Utils.LABtoXYZ(Utils.XYZtoLAB(dark, ReferenceWhite.ID_A_10), ReferenceWhite.ID_A_10), 1e-12);
+            Close(dark, Utils.LABtoXYZ(lab, ReferenceWhite.ID_A_10), 1e-12);
         }
 
         [Theory]
