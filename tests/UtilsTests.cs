@@ -84,12 +84,12 @@ namespace PeltaFen.Tests
         [Fact]
         public void BradfordMatrixAndAdaptation()
         {
-            double[,] m = Utils.BradfordTransform(ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2), ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D50_2));
+            double[] white = ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2);
+            double[,] m = Utils.BradfordTransform(white, ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D50_2));
             Close(new[] { 1.0478112, 0.0228866, -0.0501270 }, Row(m, 0), 1e-6);
             Close(new[] { 0.0295424, 0.9904844, -0.0170491 }, Row(m, 1), 1e-6);
             Close(new[] { -0.0092345, 0.0150436, 0.7521316 }, Row(m, 2), 1e-6);
 
-            double[] white = ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2);
             Close(ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D50_2), Utils.AdaptXYZ(white, ReferenceWhite.ID_D65_2, ReferenceWhite.ID_D50_2), 1e-12);
             Close(ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_A_2), Utils.AdaptXYZ(white, ReferenceWhite.Illuminant.D65, ReferenceWhite.Observer.CIE1931, ReferenceWhite.Illuminant.A, ReferenceWhite.Observer.CIE1931), 1e-12);
         }
