@@ -1,7 +1,6 @@
 using System;
 namespace PeltaFen
 {
-	using System;
     /// <summary>
     /// To determine reference white points of the CIE chromaticity diagram.
     /// To support Y scale setting and chromatic adaptation in the color space conversions.

@@ -149,7 +149,7 @@ namespace PeltaFen
             {
                 Out += Math.Pow(Lab2[x]-Lab1[x],2);
             }
-            return Out = Math.Sqrt(Out);
+            return Math.Sqrt(Out);
         }
 
         /// <summary>
@@ -246,14 +246,12 @@ namespace PeltaFen
 
         public static double RADtoDEG(double rads)
         {
-            double pi = Math.PI;
-            return (rads / pi) * 180;
+            return (rads / Math.PI) * 180;
         }
 
         public static double DEGtoRAD(double deg)
         {
-            double pi = Math.PI;
-            return deg * pi / 180;
+            return deg * Math.PI / 180;
         }
 
         public static double[,] MInv_3_3(double[,] M1)
@@ -339,13 +337,9 @@ namespace PeltaFen
 			                { 0.0389, -0.0685,  1.0296}
                         };
 
-            double[,] bInv = new double[3, 3];
             double[,] DRatio = new double[3, 3];
-            double[] LMSw = new double[3];
-            double[] LMSd = new double[3];
-
-            LMSw = MatrixVectorProduct(b, RefIn);
-            LMSd = MatrixVectorProduct(b, RefOut);
+            double[] LMSw = MatrixVectorProduct(b, RefIn);
+            double[] LMSd = MatrixVectorProduct(b, RefOut);
 
             for (int i = 0; i < 3; i++)
             {
@@ -368,8 +362,6 @@ namespace PeltaFen
 
         public static double[] AdaptXYZ(double[] XYZIn, double[] RefIn, double[] RefOut)
         {
-            double[] XYZOut = new double[3];
-
             return MatrixVectorProduct(BradfordTransform(RefIn, RefOut), XYZIn);
         }
 
@@ -433,8 +425,6 @@ namespace PeltaFen
         /// </summary>
         public static double[] XYZtoRGB(double[] XYZIn, double[] RefIn, double[] Rp, double[] Gp, double[] Bp, double[] Wp)
         {
-
-            double[] RGBOut = new double[3];
             double[] D65 = new double[3];
 
             // The white is rebuilt with Y = 1. The input XYZ is therefore expected on a 0..1 scale
@@ -724,7 +714,6 @@ namespace PeltaFen
         /// </summary>
         public static double[] CMYKtoXYZ(double[] CMYKIn, double[] RefOut, Boolean BPC, double[,] M, int[,] Input, int[,] CLUT, int[,] Output)
         {
-            double[] XYZOut = new double[3];
             double[] CMYK = new double[4];
 
             #region InputMapping
@@ -854,7 +843,7 @@ namespace PeltaFen
         /// </summary>
         public static int[,] LUTFileReadInt(string fileName)
         {
-            string text = System.IO.File.ReadAllText(fileName);
+            string text = File.ReadAllText(fileName);
 
             int g = 0;
             int h = 0;
@@ -913,7 +902,7 @@ namespace PeltaFen
 
         public static double[,] LUTFileReadReal(string fileName)
         {
-            string text = System.IO.File.ReadAllText(fileName);
+            string text = File.ReadAllText(fileName);
 
             int g = 0;
             int h = 0;
