@@ -481,7 +481,7 @@ namespace PeltaFen
             double[] Bp = { 0.15, 0.06 };
             // The white is given as XYZ and is turned into chromaticity before use. Rp, Gp and Bp
             // are the sRGB primaries.
-            double[] Wp = { 0.95047, 1.000, 1.08883 };
+            double[] Wp = ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2);
 
             double[] RGB = XYZtoRGB(XYZIn, RefIn, Rp, Gp, Bp, XYZChromaticity(Wp));
 
@@ -524,7 +524,7 @@ namespace PeltaFen
             double[] Rp = { 0.64, 0.33 };
             double[] Gp = { 0.3, 0.6 };
             double[] Bp = { 0.15, 0.06 };
-            double[] Wp = { 0.95047, 1.000, 1.08883 };
+            double[] Wp = ReferenceWhite.GetReferenceValue(ReferenceWhite.ID_D65_2);
 
             for (int i = 0; i < 3; i++)
             {
