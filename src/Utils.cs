@@ -379,30 +379,30 @@ namespace PeltaFen
         public static double[,] RGBMatrix(double[] R, double[] G, double[] B, double[] W)
         {
             double[,] Out = new double[3, 3];
-            double[,] Out2 = new double[3, 3];
-            double[] Out3 = new double[3];
+            double[,] Primaries = new double[3, 3];
+            double[] WhiteXYZ = new double[3];
 
-            Out2[0, 0] = R[0] / R[1];
-            Out2[1, 0] = 1;
-            Out2[2, 0] = (1 - R[0] - R[1]) / R[1];
-            Out2[0, 1] = G[0] / G[1];
-            Out2[1, 1] = 1;
-            Out2[2, 1] = (1 - G[0] - G[1]) / G[1];
-            Out2[0, 2] = B[0] / B[1];
-            Out2[1, 2] = 1;
-            Out2[2, 2] = (1 - B[0] - B[1]) / B[1];
+            Primaries[0, 0] = R[0] / R[1];
+            Primaries[1, 0] = 1;
+            Primaries[2, 0] = (1 - R[0] - R[1]) / R[1];
+            Primaries[0, 1] = G[0] / G[1];
+            Primaries[1, 1] = 1;
+            Primaries[2, 1] = (1 - G[0] - G[1]) / G[1];
+            Primaries[0, 2] = B[0] / B[1];
+            Primaries[1, 2] = 1;
+            Primaries[2, 2] = (1 - B[0] - B[1]) / B[1];
 
-            Out3[0] = W[0] / W[1];
-            Out3[1] = 1;
-            Out3[2] = (1 - W[0] - W[1]) / W[1];
+            WhiteXYZ[0] = W[0] / W[1];
+            WhiteXYZ[1] = 1;
+            WhiteXYZ[2] = (1 - W[0] - W[1]) / W[1];
 
-            double[] Out4 = MatrixVectorProduct(MInv_3_3(Out2), Out3);
+            double[] Scale = MatrixVectorProduct(MInv_3_3(Primaries), WhiteXYZ);
 
             for (int i = 0; i < 3; i++)
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    Out[i, j] = Out4[j] * Out2[i, j];
+                    Out[i, j] = Scale[j] * Primaries[i, j];
                 }
             }
             return Out;
@@ -425,15 +425,15 @@ namespace PeltaFen
         /// </summary>
         public static double[] XYZtoRGB(double[] XYZIn, double[] RefIn, double[] Rp, double[] Gp, double[] Bp, double[] Wp)
         {
-            double[] D65 = new double[3];
+            double[] WhiteXYZ = new double[3];
 
             // The white is rebuilt with Y = 1. The input XYZ is therefore expected on a 0..1 scale
             // after adaptation.
-            D65[0] = Wp[0] / Wp[1];
-            D65[1] = 1;
-            D65[2] = (1 - Wp[0] - Wp[1]) / Wp[1];
+            WhiteXYZ[0] = Wp[0] / Wp[1];
+            WhiteXYZ[1] = 1;
+            WhiteXYZ[2] = (1 - Wp[0] - Wp[1]) / Wp[1];
 
-            double[] XYZ1 = AdaptXYZ(XYZIn, RefIn, D65);
+            double[] XYZ1 = AdaptXYZ(XYZIn, RefIn, WhiteXYZ);
 
             return MatrixVectorProduct(MInv_3_3(RGBMatrix(Rp, Gp, Bp, Wp)), XYZ1);
         }
@@ -453,13 +453,13 @@ namespace PeltaFen
         /// </summary>
         public static double[] RGBtoXYZ(double[] RGBIn, double[] Rp, double[] Gp, double[] Bp, double[] Wp, double[] RefOut)
         {
-            double[] D65 = new double[3];
+            double[] WhiteXYZ = new double[3];
 
-            D65[0] = Wp[0] / Wp[1];
-            D65[1] = 1;
-            D65[2] = (1 - Wp[0] - Wp[1]) / Wp[1];
+            WhiteXYZ[0] = Wp[0] / Wp[1];
+            WhiteXYZ[1] = 1;
+            WhiteXYZ[2] = (1 - Wp[0] - Wp[1]) / Wp[1];
 
-            return AdaptXYZ(MatrixVectorProduct(RGBMatrix(Rp, Gp, Bp, Wp), RGBIn), D65, RefOut);
+            return AdaptXYZ(MatrixVectorProduct(RGBMatrix(Rp, Gp, Bp, Wp), RGBIn), WhiteXYZ, RefOut);
 
         }
 
