@@ -581,13 +581,13 @@ namespace PeltaFen
             double[] White = { 0.9642, 1, 0.82491 };
 
             // The tables are built around the D50 white, so the color is adapted there first.
-            double[] XYZin = AdaptXYZ(XYZIn, RefIn, White);
+            double[] XYZD50 = AdaptXYZ(XYZIn, RefIn, White);
             double[] Lab;
 
             int x;  int y;  int z;
             double dx;  double dy;  double dz;
-            int xy1; int xy2; int xy3; int zc; int zf; 
-            int cxy1; int cxy2; int cxy3;
+            int xy1; int xy2; int xy3; int xy4; int xy5;
+            int xy6; int xy7; int xy8;
 
             // Check to see if BPC is true
             if (BPC)
@@ -603,13 +603,13 @@ namespace PeltaFen
                 {
                     // The linear map XYZ·ax + (1−ax)·White always leaves White itself unchanged,
                     // whatever ax is.
-                    XYZin[i] = XYZin[i] * ax + bx * White[i];
+                    XYZD50[i] = XYZD50[i] * ax + bx * White[i];
                 }
 
                 
             }
 
-            Lab = XYZtoLAB(XYZin, White);
+            Lab = XYZtoLAB(XYZD50, White);
 
             Lab = MatrixVectorProduct(M, Lab);
 
@@ -642,7 +642,7 @@ namespace PeltaFen
 
             int xc = (int)Math.Ceiling(Lab[0]);
             int yc = (int)Math.Ceiling(Lab[1]);
-            int zc2 = (int)Math.Ceiling(Lab[2]);
+            int zc = (int)Math.Ceiling(Lab[2]);
 
             dx = Lab[0] - x;
             dy = Lab[1] - y;
@@ -653,29 +653,29 @@ namespace PeltaFen
             xy1 = i3Dto1D(x, y, z, 33, 33, 33);
             xy2 = i3Dto1D(xc, y, z, 33, 33, 33);
             xy3 = i3Dto1D(x, yc, z, 33, 33, 33);
-            zf = i3Dto1D(xc, yc, z, 33, 33, 33);
-            zc = i3Dto1D(x, y, zc2, 33, 33, 33);
-            cxy1 = i3Dto1D(xc, y, zc2, 33, 33, 33);
-            cxy2 = i3Dto1D(x, yc, zc2, 33, 33, 33);
-            cxy3 = i3Dto1D(xc, yc, zc2, 33, 33, 33);
+            xy4 = i3Dto1D(xc, yc, z, 33, 33, 33);
+            xy5 = i3Dto1D(x, y, zc, 33, 33, 33);
+            xy6 = i3Dto1D(xc, y, zc, 33, 33, 33);
+            xy7 = i3Dto1D(x, yc, zc, 33, 33, 33);
+            xy8 = i3Dto1D(xc, yc, zc, 33, 33, 33);
 
             #endregion
 
-            double[] xyz = new double[4];
+            double[] clutOut = new double[4];
 
             // Trilinear interpolation: along x first, then y, then z, for each of the four CLUT
             // output channels.
             for (int i = 0; i < 4; i++)
             {
                 double xyInterp = (CLUT[xy1, i] * (1 - dx) + CLUT[xy2, i] * dx);
-                double xyzInterp = (CLUT[xy3, i] * (1 - dx) + CLUT[zf, i] * dx);
-                double xyInterpc = (CLUT[zc, i] * (1 - dx) + CLUT[cxy1, i] * dx);
-                double xyzInterpc = (CLUT[cxy2, i] * (1 - dx) + CLUT[cxy3, i] * dx);
+                double xyzInterp = (CLUT[xy3, i] * (1 - dx) + CLUT[xy4, i] * dx);
+                double xyInterpc = (CLUT[xy5, i] * (1 - dx) + CLUT[xy6, i] * dx);
+                double xyzInterpc = (CLUT[xy7, i] * (1 - dx) + CLUT[xy8, i] * dx);
 
                 double xyMatrix = xyInterp * (1 - dy) + xyzInterp * dy;
                 double xyMatrixc = xyInterpc * (1 - dy) + xyzInterpc * dy;
 
-                xyz[i] = xyMatrix * (1 - dz) + xyMatrixc * dz;
+                clutOut[i] = xyMatrix * (1 - dz) + xyMatrixc * dz;
             }
 
             #region OutputMapping
@@ -684,9 +684,9 @@ namespace PeltaFen
             {
                 // The CLUT values act as row indices into Output. They must lie within the Output
                 // table's row range.
-                int f = (int)Math.Floor(xyz[i]);
-                int c = (int)Math.Ceiling(xyz[i]);
-                double d = xyz[i] - f;
+                int f = (int)Math.Floor(clutOut[i]);
+                int c = (int)Math.Ceiling(clutOut[i]);
+                double d = clutOut[i] - f;
                 CMYKOut[i] = Output[f, i] * (1 - d) + Output[c, i] * d;
                 CMYKOut[i] = CMYKOut[i] / 255;
             }
@@ -748,7 +748,7 @@ namespace PeltaFen
 
             int xc = (int)Math.Ceiling(CMYK[0]);
             int yc = (int)Math.Ceiling(CMYK[1]);
-            int zc2 = (int)Math.Ceiling(CMYK[2]);
+            int zc = (int)Math.Ceiling(CMYK[2]);
             int lc = (int)Math.Ceiling(CMYK[3]);
 
             dx = CMYK[0] - x;
@@ -762,18 +762,18 @@ namespace PeltaFen
             xy2 = i4Dto1D(xc, y, z, l, 9, 9, 9, 9);
             xy3 = i4Dto1D(x, yc, z, l, 9, 9, 9, 9);
             xy4 = i4Dto1D(xc, yc, z, l, 9, 9, 9, 9);
-            xy5 = i4Dto1D(x, y, zc2, l, 9, 9, 9, 9);
-            xy6 = i4Dto1D(xc, y, zc2, l, 9, 9, 9, 9);
-            xy7 = i4Dto1D(x, yc, zc2, l, 9, 9, 9, 9);
-            xy8 = i4Dto1D(xc, yc, zc2, l, 9, 9, 9, 9);
+            xy5 = i4Dto1D(x, y, zc, l, 9, 9, 9, 9);
+            xy6 = i4Dto1D(xc, y, zc, l, 9, 9, 9, 9);
+            xy7 = i4Dto1D(x, yc, zc, l, 9, 9, 9, 9);
+            xy8 = i4Dto1D(xc, yc, zc, l, 9, 9, 9, 9);
             xy12 = i4Dto1D(x, y, z, lc, 9, 9, 9, 9);
             xy22 = i4Dto1D(xc, y, z, lc, 9, 9, 9, 9);
             xy32 = i4Dto1D(x, yc, z, lc, 9, 9, 9, 9);
             xy42 = i4Dto1D(xc, yc, z, lc, 9, 9, 9, 9);
-            xy52 = i4Dto1D(x, y, zc2, lc, 9, 9, 9, 9);
-            xy62 = i4Dto1D(xc, y, zc2, lc, 9, 9, 9, 9);
-            xy72 = i4Dto1D(x, yc, zc2, lc, 9, 9, 9, 9);
-            xy82 = i4Dto1D(xc, yc, zc2, lc, 9, 9, 9, 9);
+            xy52 = i4Dto1D(x, y, zc, lc, 9, 9, 9, 9);
+            xy62 = i4Dto1D(xc, y, zc, lc, 9, 9, 9, 9);
+            xy72 = i4Dto1D(x, yc, zc, lc, 9, 9, 9, 9);
+            xy82 = i4Dto1D(xc, yc, zc, lc, 9, 9, 9, 9);
 
             #endregion   
 
@@ -802,7 +802,7 @@ namespace PeltaFen
                 CMYK[i] = matrix*(1-dzz) + matrixc*dzz;
             }
 
-            #region 1
+            #region OutputMapping
 
             // Decodes 16-bit Lab. L = 100·v/65535, and a, b = 256·v/65535 − 128. Example: v =
             // 32768 gives a ≈ 0.002.
