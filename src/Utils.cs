@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace PeltaFen
@@ -934,9 +935,8 @@ namespace PeltaFen
                 h = 0;
                 foreach (string val in line.Trim().Split(' '))
                 {
-                    // double.TryParse uses the current culture, so the decimal separator depends
-                    // on the machine's settings.
-                    double.TryParse(val.Trim(), out tempTable[g, h]);
+                    // Table files use a point as the decimal separator on every machine.
+                    double.TryParse(val.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempTable[g, h]);
                     h++;
                 }
                 g++;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using PeltaFen;
@@ -189,15 +190,22 @@ namespace PeltaFen.Tests
         public void LutFilesDropFirstColumnAndTrailingRow()
         {
             string path = Path.GetTempFileName();
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 File.WriteAllText(path, "0 1 2\n1 3 4\n");
                 Assert.Equal(new int[,] { { 1, 2 }, { 3, 4 } }, Utils.LUTFileReadInt(path));
                 File.WriteAllText(path, "0 0.5 1.25\n");
                 Assert.Equal(new double[,] { { 0.5, 1.25 } }, Utils.LUTFileReadReal(path));
+                CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                comma.NumberFormat.NumberDecimalSeparator = ",";
+                comma.NumberFormat.NumberGroupSeparator = ".";
+                CultureInfo.CurrentCulture = comma;
+                Assert.Equal(new double[,] { { 0.5, 1.25 } }, Utils.LUTFileReadReal(path));
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 File.Delete(path);
             }
         }
